@@ -5,7 +5,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using BepInEx;
-using BepInEx.Configuration;
 using R2API;
 using R2API.Networking;
 using R2API.Networking.Interfaces;

@@ -15,10 +15,7 @@ using UnityEngine.Networking;
 using UnityEngine.UI;
 using RoR2;
 using RoR2.UI;
-using RoR2.ContentManagement;
-using RoR2.Artifacts;
 using RoR2.Items;
-using RoR2.Networking;
 
 namespace AiqueOdio
 {

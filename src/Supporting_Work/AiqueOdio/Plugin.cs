@@ -3,23 +3,17 @@ using R2API;
 using R2API.Networking;
 using R2API.ContentManagement;
 using R2API.Networking.Interfaces;
-using R2API.Utils;
 using RoR2;
 using RoR2.Orbs;
-using HG;
 using LegacyResourcesAPI = RoR2.LegacyResourcesAPI;
-using Logger = BepInEx.Logging.Logger;
 using System.Collections.Generic;
 using System.Linq;
 using MonoMod.RuntimeDetour;
 using MonoMod.RuntimeDetour.HookGen;
-using MonoMod.Utils;
 using System;
 using UnityEngine;
-using UnityEngine.AI;
 using UnityEngine.UI;
 using UnityEngine.Networking;
-using RoR2.Navigation;
 using UnityEngine.SceneManagement;
 
 namespace AiqueOdio
@@ -272,6 +266,7 @@ namespace AiqueOdio
         {
             monsterItemDisplayProvider?.Refresh();
             RoR2.UI.EnemyInfoPanel.RefreshAll();
+            UpdateTonicPanelIndicators();
         }
 
         private static bool IsAiqueOdioRun(Run run)
