@@ -281,7 +281,11 @@ namespace AiqueOdio
                 }
                 if (indicator.icon == null)
                 {
-                    indicator.icon = new GameObject("AiQueOdioTonicIcon", typeof(RectTransform), typeof(ItemIcon)).GetComponent<ItemIcon>();
+                    // Criado por código, o ItemIcon não traz a imagem nem o tooltip do prefab do jogo.
+                    GameObject iconObject = new GameObject("AiQueOdioTonicIcon", typeof(RectTransform), typeof(RawImage), typeof(TooltipProvider), typeof(ItemIcon));
+                    indicator.icon = iconObject.GetComponent<ItemIcon>();
+                    indicator.icon.image = iconObject.GetComponent<RawImage>();
+                    indicator.icon.tooltipProvider = iconObject.GetComponent<TooltipProvider>();
                     indicator.icon.transform.SetParent(display.transform, false);
                     indicator.icon.tooltipProvider.titleToken = "AIQUEODIO_TONIC_DISPLAY_NAME";
                     indicator.icon.tooltipProvider.bodyToken = "AIQUEODIO_TONIC_DISPLAY_DESCRIPTION";

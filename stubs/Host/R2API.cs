@@ -44,6 +44,7 @@ namespace R2API.Networking
     public static class NetworkingAPI
     {
         static readonly HashSet<Type> messageTypes = new HashSet<Type>();
+        static bool fromClient;
         public static bool RegisterMessageType<TMessage>() where TMessage : INetMessage, new() => messageTypes.Add(typeof(TMessage));
         internal static void Send(INetMessage message, NetworkDestination destination)
         {
@@ -55,7 +56,11 @@ namespace R2API.Networking
             message.Serialize(writer);
             var received = (INetMessage)Activator.CreateInstance(type);
             received.Deserialize(new NetworkReader(writer.ToArray()));
-            received.OnReceived();
+            // The receiver's side: a client's message reaches the host, and the host's answer to Clients reaches that client.
+            bool server = NetworkServer.active, outer = fromClient;
+            if (destination == NetworkDestination.Server && !server) NetworkServer.active = fromClient = true;
+            else if (destination == NetworkDestination.Clients && fromClient) NetworkServer.active = false;
+            try { received.OnReceived(); } finally { NetworkServer.active = server; fromClient = outer; }
         }
     }
 }

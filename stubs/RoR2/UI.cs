@@ -63,7 +63,6 @@ namespace RoR2.UI
             if (!ReferenceEquals(inventory, null)) inventory.onInventoryChanged += OnInventoryChanged;
             OnInventoryChanged();
         }
-        void OnDestroy() => SetSubscribedInventory(null);
         void OnInventoryChanged() => HookEndpoints.Chain<On.RoR2.UI.ItemInventoryDisplay.orig_OnInventoryChanged, On.RoR2.UI.ItemInventoryDisplay.hook_OnInventoryChanged>(s => s.Rebuild())(this);
         void FixedUpdate() => HookEndpoints.Chain<On.RoR2.UI.ItemInventoryDisplay.orig_FixedUpdate, On.RoR2.UI.ItemInventoryDisplay.hook_FixedUpdate>(s => { })(this);
         void Rebuild()
