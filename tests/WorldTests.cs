@@ -189,5 +189,16 @@ public class WorldTests
             apply(meteor, new DamageInfo { procChainMask = new() { mask = 1u << (int)ProcType.Behemoth } });
             Assert.Equal(aiqueOdio ? 1u | 1u << (int)ProcType.LightningStrikeOnHit : 0u, meteor.procChainMask.mask);
         }
+        // Game code without the meteor's Fire is left as it is, with the error logged.
+        var fix = (ILContext.Manipulator)Delegate.CreateDelegate(typeof(ILContext.Manipulator), typeof(AiqueOdioPlugin).GetMethod("FixRunicLensProcChain", BindingFlags.NonPublic | BindingFlags.Static));
+        var other = typeof(WorldTests).GetMethod(nameof(NoMeteor), BindingFlags.NonPublic | BindingFlags.Static);
+        int errors = 0;
+        EventHandler<BepInEx.Logging.LogEventArgs> count = (_, e) => errors += e.Level == BepInEx.Logging.LogLevel.Error ? 1 : 0;
+        Log.Source.LogEvent += count;
+        try { using (new MonoMod.RuntimeDetour.ILHook(other, fix)) Assert.DoesNotContain(ILHookEndpoints.Last(other).Body.Instructions, i => i.OpCode == OpCodes.Dup); }
+        finally { Log.Source.LogEvent -= count; }
+        Assert.Equal(1, errors);
     }
+
+    static bool NoMeteor(DamageInfo hit) { var copy = hit; return copy != null; }
 }

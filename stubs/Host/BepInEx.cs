@@ -55,5 +55,4 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
     }
-    public static class Logger { public static ManualLogSource CreateLogSource(string sourceName) => new ManualLogSource(sourceName); }
 }

@@ -10,7 +10,6 @@ namespace RoR2
     {
         public uint mask;
         public void AddProc(ProcType procType) => mask |= 1u << (int)procType;
-        public bool HasProc(ProcType procType) => (mask & 1u << (int)procType) != 0;
     }
     public class DamageInfo { public float damage; public GameObject attacker; public Vector3 position; public ProcChainMask procChainMask; }
     public class HealthComponent : NetworkBehaviour

@@ -115,7 +115,6 @@ public static class ArtifactCatalog
         R2API.ContentManagement.ContentAddition.artifactDefs.ForEach(Add);
     }
     static void Add(ArtifactDef d) { if (!d || defs.Contains(d)) return; d.artifactIndex = (ArtifactIndex)defs.Count; defs.Add(d); }
-    public static ArtifactDef GetArtifactDef(ArtifactIndex artifactIndex) => (uint)artifactIndex < (uint)defs.Count ? defs[(int)artifactIndex] : null;
     public static ArtifactDef FindArtifactDef(string cachedName) => defs.Find(d => d.cachedName == cachedName);
 }
 
