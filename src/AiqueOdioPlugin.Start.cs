@@ -144,7 +144,6 @@ namespace AiqueOdio
             NetworkingAPI.RegisterMessageType<RequestMonsterPanelStateMessage>();
             NetworkingAPI.RegisterMessageType<ShowMonsterItemMessage>();
             tripleDroneShopSpawnCard = Addressables.LoadAssetAsync<InteractableSpawnCard>(TripleDroneShopAddress).WaitForCompletion();
-            scrapperSpawnCard = Addressables.LoadAssetAsync<InteractableSpawnCard>(ScrapperAddress).WaitForCompletion();
             Log.Info("[AiQueOdio] Dificuldade e cinco Esmaltes registrados.");
         }
 
