@@ -153,6 +153,7 @@ namespace AiqueOdio
             CharacterBody.onBodyStartGlobal += OnBodyStartGlobal;
             RoR2Application.onFixedUpdate += OnFixedUpdate;
             RoR2Application.onLoad += InitializeCommandQueueTooltips;
+            if (RoR2Application.loadFinished) { InitializeCommandQueueTooltips(); FindPauseQueueIntegration(); } // Reativado depois do carregamento do jogo.
             Run.onRunStartGlobal += StartRun;
             Run.onRunDestroyGlobal += ResetRun;
             SceneDirector.onGenerateInteractableCardSelection += ReplaceDroneShopCards;

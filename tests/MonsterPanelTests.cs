@@ -42,7 +42,14 @@ public class MonsterPanelTests
             Assert.Equal(TeamIndex.Monster, provider.GetComponent<TeamFilter>().teamIndex);
             Assert.True(provider.enabled);
             Assert.NotEqual(0u, provider.GetComponent<NetworkIdentity>().netId.Value);
+            GameHost.Step(0.2f);
+            Assert.False(hud.GetComponentInChildren<TonicPanelIndicator>()?.icon.gameObject.activeSelf ?? false);
             for (int i = 0; i < 4; i++) GameHost.Advance();
+            // The game builds a new HUD for the stage: its panel shows the Tonic with no new item.
+            Drop(hud);
+            hud = HUD.Create(LocalUserManager.readOnlyLocalUsersList[0], new GameObject("Rig").AddComponent<CameraRigController>());
+            EnemyInfoPanel.RefreshAll();
+            GameHost.Step(0.2f);
             var icon = hud.GetComponentInChildren<TonicPanelIndicator>().icon;
             Assert.True(icon.gameObject.activeSelf);
             Assert.Same(RoR2Content.Equipment.Tonic.pickupIconTexture, icon.image.texture);

@@ -26,13 +26,12 @@ public class PauseTrophyTests
 
     static List<string> Logs() { var logs = new List<string>(); Log.Source.LogEvent += (_, e) => logs.Add(e.Data + ""); return logs; }
 
-    // The host already ran RoR2Application's load: reload the plug-in and raise it again.
+    // The host already ran RoR2Application's load: the plug-in, enabled again, must hook Command Queue by itself.
     static void Queue(bool loaded)
     {
         if (loaded) Chainloader.LoadPlugin(typeof(CommandQueuePlugin));
         else Chainloader.PluginInfos.Remove("com.kuberoot.commandqueue");
         Plugin.enabled = false; Plugin.enabled = true;
-        RoR2Application.onLoad();
     }
 
     static void Trophies(string text)

@@ -100,6 +100,8 @@ namespace AiqueOdio
             {
                 return;
             }
+            if (display.GetComponent<TonicPanelIndicator>() == null)
+                UpdateTonicPanelIndicators(); // HUD novo da fase: o painel mostra o Tônico sem esperar outro item.
             var tonicIndicator = display.GetComponent<TonicPanelIndicator>();
             foreach (var icon in icons)
             {
