@@ -98,7 +98,7 @@ namespace AiqueOdio
             if (variables.Length != 1) throw new InvalidOperationException("Referência do item do botão não encontrada.");
             ILCursor c = new ILCursor(il);
             int injectionCount = 0;
-            while (c.TryGotoNext(MoveType.Before, instruction => instruction.OpCode == OpCodes.Ret))
+            while (c.TryGotoNext(MoveType.AfterLabel, instruction => instruction.OpCode == OpCodes.Ret))
             {
                 c.Emit(OpCodes.Ldarg_2);
                 c.Emit(OpCodes.Ldloc, variables[0]);

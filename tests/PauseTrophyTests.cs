@@ -97,8 +97,10 @@ public class PauseTrophyTests
         try
         {
             Queue(false); Assert.Empty(logs); Queue(true);
-            var calls = ILHookEndpoints.Last(typeof(UIManager).GetNestedTypes(Hidden).SelectMany(t => t.GetMethods(Hidden)).Single(m => m.Name.Contains("CreateQueue")))
-                .Body.Instructions.Where(i => $"{i.Operand}".Contains("InvokeDelegate")).ToList();
+            var body = ILHookEndpoints.Last(typeof(UIManager).GetNestedTypes(Hidden).SelectMany(t => t.GetMethods(Hidden)).Single(m => m.Name.Contains("CreateQueue"))).Body.Instructions;
+            var calls = body.Where(i => $"{i.Operand}".Contains("InvokeDelegate")).ToList();
+            // The early return branches to the shared ret: that path must pass through the injected call too.
+            Assert.DoesNotContain(body, i => i.Operand is Instruction target && target.OpCode == OpCodes.Ret);
             // Rewritten IL is not run by the stand-in: play the injected call with the button and PickupDef it loads.
             Assert.All(calls, c => Assert.Equal("ldarg.2 RoR2.PickupDef", $"{c.Previous.Previous.Previous.OpCode} {((VariableDefinition)c.Previous.Previous.Operand).VariableType}"));
             var inject = (System.Action<MPButton, PickupDef>)ILCursor.Delegates[(int)calls[0].Previous.Operand];

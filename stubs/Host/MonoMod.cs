@@ -78,10 +78,10 @@ namespace MonoMod.Cil
     public class ILCursor
     {
         internal static readonly List<Delegate> Delegates = new List<Delegate>();
-        int index; bool skip;
+        int index; bool skip; Instruction labelled;
         public ILCursor(ILContext context) => Context = context;
         public ILContext Context { get; }
-        public int Index { get => index; set { index = value; skip = false; } }
+        public int Index { get => index; set { index = value; skip = false; labelled = null; } }
         Mono.Collections.Generic.Collection<Instruction> Instrs => Context.Body.Instructions;
         public bool TryGotoNext(MoveType moveType, params Func<Instruction, bool>[] predicates)
         {
@@ -90,11 +90,17 @@ namespace MonoMod.Cil
                 {
                     Index = moveType == MoveType.After ? i + predicates.Length : i;
                     skip = moveType != MoveType.After;
+                    labelled = moveType == MoveType.AfterLabel ? Instrs[i] : null;
                     return true;
                 }
             return false;
         }
-        ILCursor Put(Instruction instruction) { Instrs.Insert(index, instruction); Index = index + 1; return this; }
+        ILCursor Put(Instruction instruction)
+        {
+            // AfterLabel: branches to the found instruction now reach the first one emitted before it.
+            foreach (var branch in Instrs.Where(i => labelled != null && i.Operand == labelled)) branch.Operand = instruction;
+            Instrs.Insert(index, instruction); Index = index + 1; return this;
+        }
         public ILCursor Emit(OpCode opcode) => Put(Instruction.Create(opcode));
         public ILCursor Emit(OpCode opcode, VariableDefinition variable) => Put(Instruction.Create(opcode, variable));
         public int EmitDelegate<T>(T callback) where T : Delegate

@@ -211,7 +211,7 @@ namespace AiqueOdio
                 var eased = t * t * (3f - 2f * t);
                 iconRoot.anchoredPosition = Vector2.Lerp(showcasePosition, targetPosition, eased);
                 iconRoot.localScale = Vector3.one * Mathf.Lerp(1f, 0.28f, eased);
-                canvasGroup.alpha = Mathf.Lerp(1f, ItemVisualFadeInSeconds, eased);
+                canvasGroup.alpha = Mathf.Lerp(1f, 0f, eased);
                 yield return null;
             }
         }
