@@ -98,7 +98,7 @@ namespace MonoMod.Cil
         ILCursor Put(Instruction instruction)
         {
             // AfterLabel: branches to the found instruction now reach the first one emitted before it.
-            foreach (var branch in Instrs.Where(i => labelled != null && i.Operand == labelled)) branch.Operand = instruction;
+            if (labelled != null) foreach (var branch in Instrs.Where(i => i.Operand == labelled)) branch.Operand = instruction;
             Instrs.Insert(index, instruction); Index = index + 1; return this;
         }
         public ILCursor Emit(OpCode opcode) => Put(Instruction.Create(opcode));
