@@ -373,7 +373,7 @@ namespace AiqueOdio
             if (!string.Equals(baseSceneName, "bazaar", StringComparison.Ordinal))
             {
                 int currentStage = RoR2.Run.instance.stageClearCount + 1;
-                if (IsArtifactEnabled(esmalteRosaArtifactDef) && currentStage >= 3 && currentStage > lastIrradiantPearlGrantStage)
+                if (IsArtifactEnabled(esmalteLaranjaArtifactDef) && currentStage >= 3 && currentStage > lastIrradiantPearlGrantStage)
                 {
                     int pearlCount = currentStage - 3 + 1;
                     GiveSpecificItemToMonsters(RoR2.RoR2Content.Items.ShinyPearl, pearlCount);

@@ -225,7 +225,7 @@ namespace AiqueOdio
         static int GetNailArtifactMask()
         {
             return (IsArtifactEnabled(esmaltePinkArtifactDef) ? 1 : 0)
-                 | (IsArtifactEnabled(esmalteRosaArtifactDef) ? 2 : 0)
+                 | (IsArtifactEnabled(esmalteLaranjaArtifactDef) ? 2 : 0)
                  | (IsArtifactEnabled(esmalteRoxoArtifactDef) ? 4 : 0)
                  | (IsArtifactEnabled(esmaltePretoArtifactDef) ? 8 : 0)
                  | (IsArtifactEnabled(esmalteAzulArtifactDef) ? 16 : 0);

@@ -43,7 +43,7 @@ namespace AiqueOdio
 
         internal static AiqueOdioPlugin instance;
         private static DifficultyIndex difficultyIndex = DifficultyIndex.Invalid;
-        private static ArtifactDef esmaltePinkArtifactDef, esmalteRosaArtifactDef, esmalteRoxoArtifactDef, esmaltePretoArtifactDef, esmalteAzulArtifactDef;
+        private static ArtifactDef esmaltePinkArtifactDef, esmalteLaranjaArtifactDef, esmalteRoxoArtifactDef, esmaltePretoArtifactDef, esmalteAzulArtifactDef;
 
         // Nomes internos do jogo usados pelos filtros de itens dos monstros.
         private static readonly string[] AllowedFoodItemNames = { "CookedSteak", "UltimateMeal" };
@@ -131,11 +131,11 @@ namespace AiqueOdio
             difficultyIndex = DifficultyAPI.AddDifficulty(new DifficultyDef(DifficultyScaling, "AIQUEODIO_NAME", null, "AIQUEODIO_DESCRIPTION",
                 new Color(0.93f, 0.25f, 0.6f), "aqo", true) { iconSprite = icon, foundIconSprite = true }, true);
             esmaltePinkArtifactDef = CreateNailArtifact("ESMALTE_PINK", icon, icon);
-            esmalteRosaArtifactDef = CreateNailArtifact("ESMALTE_ROSA", icon, icon);
+            esmalteLaranjaArtifactDef = CreateNailArtifact("ESMALTE_ROSA", icon, icon);
             esmalteRoxoArtifactDef = CreateNailArtifact("ESMALTE_ROXO", icon, icon);
             esmaltePretoArtifactDef = CreateNailArtifact("ESMALTE_PRETO", icon, icon);
             esmalteAzulArtifactDef = CreateNailArtifact("ESMALTE_AZUL", icon, icon);
-            foreach (ArtifactDef artifact in new[] { esmaltePinkArtifactDef, esmalteRosaArtifactDef, esmalteRoxoArtifactDef, esmaltePretoArtifactDef, esmalteAzulArtifactDef })
+            foreach (ArtifactDef artifact in new[] { esmaltePinkArtifactDef, esmalteLaranjaArtifactDef, esmalteRoxoArtifactDef, esmaltePretoArtifactDef, esmalteAzulArtifactDef })
             {
                 ContentAddition.AddArtifactDef(artifact);
             }
