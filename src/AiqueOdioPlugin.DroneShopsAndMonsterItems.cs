@@ -506,9 +506,9 @@ namespace AiqueOdio
 
         private static float GetMonsterItemInterval(int currentStage)
         {
-            int stepsBeyondOrangeItems = Math.Max(0, currentStage - 1);
-            float reductionPerItem = stepsBeyondOrangeItems * (stepsBeyondOrangeItems + 1) * 2f * 0.5f;
-            return Math.Max(MinimumItemIntervalSeconds, ItemIntervalSeconds - reductionPerItem);
+            int stagesCleared = Math.Max(0, currentStage - 1);
+            float totalReduction = stagesCleared * (stagesCleared + 1) * 2f * 0.5f;
+            return Math.Max(MinimumItemIntervalSeconds, ItemIntervalSeconds - totalReduction);
         }
 
         private static void GiveSpecificItemToMonsters(RoR2.ItemDef itemDef, int count)

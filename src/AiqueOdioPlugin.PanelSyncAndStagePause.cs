@@ -171,19 +171,19 @@ namespace AiqueOdio
             if (pendingPanelRunId == run.netId.Value && pendingPanelInventoryId != 0 && now >= nextPanelBindTime)
             {
                 nextPanelBindTime = now + 0.5f;
-                var objects = ClientScene.FindLocalObject(new NetworkInstanceId(pendingPanelInventoryId));
-                if (objects != null)
+                var panelObject = ClientScene.FindLocalObject(new NetworkInstanceId(pendingPanelInventoryId));
+                if (panelObject != null)
                 {
-                    var objectChanged = monsterItemDisplayObject != objects;
+                    var objectChanged = monsterItemDisplayObject != panelObject;
                     var tonicChanged = tonicDisplayAdded != pendingPanelTonicActive;
-                    monsterItemDisplayObject = objects;
-                    monsterItemDisplayInventory = objects.GetComponent<Inventory>();
-                    monsterItemDisplayProvider = objects.GetComponent<EnemyInfoPanelInventoryProvider>();
+                    monsterItemDisplayObject = panelObject;
+                    monsterItemDisplayInventory = panelObject.GetComponent<Inventory>();
+                    monsterItemDisplayProvider = panelObject.GetComponent<EnemyInfoPanelInventoryProvider>();
                     if (monsterItemDisplayInventory != null && monsterItemDisplayProvider != null)
                     {
                         tonicDisplayAdded = pendingPanelTonicActive;
                         if (objectChanged || !monsterItemDisplayProvider.enabled)
-                            ConfigureMonsterPanelObject(objects);
+                            ConfigureMonsterPanelObject(panelObject);
                         if (objectChanged || tonicChanged)
                         {
                             LoadTonicPanelTexture();

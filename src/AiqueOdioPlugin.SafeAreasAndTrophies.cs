@@ -325,17 +325,17 @@ namespace AiqueOdio
                 orig(vehicle);
                 return;
             }
-            float authoredLife = (float)SojournHealthField.GetValue(vehicle);
-            float abilityDamage = Mathf.Max(1f, body.baseMaxHealth +
+            float savedHealth = (float)SojournHealthField.GetValue(vehicle);
+            float levelHealth = Mathf.Max(1f, body.baseMaxHealth +
                 body.levelMaxHealth * ((int)body.level - 1));
-            SojournHealthField.SetValue(vehicle, abilityDamage);
+            SojournHealthField.SetValue(vehicle, levelHealth);
             try
             {
                 orig(vehicle);
             }
             finally
             {
-                SojournHealthField.SetValue(vehicle, authoredLife);
+                SojournHealthField.SetValue(vehicle, savedHealth);
             }
         }
 

@@ -80,11 +80,11 @@ namespace AiqueOdio
         private static void InitializeCommandQueueTooltips()
         {
             if (commandQueueTooltipHook != null) return;
-            Type uiManager = BepInEx.Bootstrap.Chainloader.PluginInfos.Values.Select(plugin => plugin.Instance?.GetType().Assembly.GetType("CommandQueue.UIManager")).FirstOrDefault(type2 => type2 != null);
+            Type uiManager = BepInEx.Bootstrap.Chainloader.PluginInfos.Values.Select(plugin => plugin.Instance?.GetType().Assembly.GetType("CommandQueue.UIManager")).FirstOrDefault(type => type != null);
             if (uiManager == null) return;
             try
             {
-                MethodInfo[] creators = uiManager.GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic).SelectMany(type2 => type2.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                MethodInfo[] creators = uiManager.GetNestedTypes(BindingFlags.Public | BindingFlags.NonPublic).SelectMany(nestedType => nestedType.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
                     .Where(method => method.Name.StartsWith("<CreateQueueContainer>", StringComparison.Ordinal) && method.ReturnType == typeof(void) && method.GetParameters().Select(parameter => parameter.ParameterType).SequenceEqual(new[] { typeof(int), typeof(MPButton) })).ToArray();
                 if (creators.Length != 1) throw new InvalidOperationException("Criador de botões não reconhecido nesta versão do Command Queue.");
                 commandQueueTooltipHook = new ILHook(creators[0], InjectCommandQueueTooltips);
