@@ -449,7 +449,7 @@ namespace AiqueOdio
             RefreshMonsterItemDisplay();
             SendMonsterPanelState();
             BroadcastPermanentTonic();
-            Log.Info("[AiQueOdio] Painel da fase " + (6 - 1) + " atualizado com 1 Tônico e 4 Gestos " + "(somente indicadores visuais).");
+            Log.Info("[AiQueOdio] Painel da fase 5 atualizado com 1 Tônico e 4 Gestos (somente indicadores visuais).");
         }
 
         private static void AddDisplayOnlyItem(RoR2.ItemDef itemDef, int count)
@@ -464,8 +464,8 @@ namespace AiqueOdio
             UpdateMonsterDuplicatorDuration();
             var run = RoR2.Run.instance;
 
-            // Client pertence apenas a atualizações boas visuais
-            // Apenas Host pode chegar aqui
+            // Clients fazem só as atualizações visuais acima.
+            // Daqui em diante, apenas o host.
 
             if (!UnityEngine.Networking.NetworkServer.active || run == null || !IsArtifactEnabled(esmaltePinkArtifactDef)) return;
 

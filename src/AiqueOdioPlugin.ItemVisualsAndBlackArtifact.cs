@@ -5,7 +5,6 @@ using R2API.ContentManagement;
 using R2API.Networking.Interfaces;
 using RoR2;
 using RoR2.Orbs;
-using LegacyResourcesAPI = RoR2.LegacyResourcesAPI;
 using System.Collections.Generic;
 using System.Linq;
 using MonoMod.RuntimeDetour;

@@ -199,7 +199,7 @@ namespace AiqueOdio
                     }
                     if (!overlapsProtectedCenter &&
                         !Physics.Linecast(referenceCenter + Vector3.up * 1.5f, floor + Vector3.up * 1.5f,
-                            (int)LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                            LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
                     {
                         position = floor;
                         return true;
@@ -227,7 +227,7 @@ namespace AiqueOdio
             position = default(Vector3);
             RaycastHit center;
             if (!Physics.Raycast(candidate + Vector3.up * 2f, Vector3.down, out center, 8f,
-                (int)LayerIndex.world.mask, QueryTriggerInteraction.Ignore) || center.normal.y < 0.85f)
+                LayerIndex.world.mask, QueryTriggerInteraction.Ignore) || center.normal.y < 0.85f)
             {
                 return false;
             }
@@ -236,14 +236,14 @@ namespace AiqueOdio
             {
                 RaycastHit sample;
                 if (!Physics.Raycast(center.point + offset * 1.1f + Vector3.up, Vector3.down, out sample, 2f,
-                        (int)LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ||
+                        LayerIndex.world.mask, QueryTriggerInteraction.Ignore) ||
                     sample.normal.y < 0.85f || Mathf.Abs(sample.point.y - center.point.y) > 0.5f)
                 {
                     return false;
                 }
             }
             if (Physics.CheckCapsule(center.point + Vector3.up * 1.2f, center.point + Vector3.up * 2.5f, 1f,
-                (int)LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
+                LayerIndex.world.mask, QueryTriggerInteraction.Ignore))
             {
                 return false;
             }
